@@ -8,6 +8,7 @@
  * the requested page. Callbacks that arrive before the browser is ready are queued and replayed at
  * the end of initialization.
  */
+using System.Buffers.Text;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
@@ -209,6 +210,36 @@ public partial class MainWindow : Window
     }
 
     // ── OAuth Discord ──────────────────────────────────────────────────────────
+
+    private async Task StartDiscordLoginAsync(IReadOnlyDictionary<string, string> query)
+    {
+        // A second request while one is still being prepared is dropped.
+        if (_oauthInProgress) return;
+        _oauthInProgress = true;
+        try
+        {
+            string access     = query.GetValueOrDefault("access", "");
+            string returnPage = GetReturnPage(query, access);
+            // The verifier stays on disk and is sent only by the redeem script; the site gets its
+            // challenge, the URL-safe base64 of SHA-256 over the verifier's ASCII bytes.
+            string verifier  = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
+            string challenge = Base64Url.EncodeToString(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)));
+            // Stored first, so that a return link that starts a new process still finds it.
+            await SavePendingLoginAsync(verifier, access, returnPage);
+            // The site's own login runs in the default browser, which it sends back to
+            // welrotor://auth?ticket=….
+            await OpenExternalAsync(new Uri(SiteOrigin + "/api.php?action=discord-login&native=1&access=" +
+                Uri.EscapeDataString(access) + "&challenge=" + Uri.EscapeDataString(challenge)));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            ShowStartupError("Impossible de préparer la connexion Discord : " + ex.Message);
+        }
+        finally
+        {
+            _oauthInProgress = false;
+        }
+    }
 
     public async Task HandleOAuthCallbackAsync(string callback)
     {
