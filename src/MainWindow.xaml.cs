@@ -95,7 +95,11 @@ public partial class MainWindow : Window
                 "WelroTor", "WebView2");
             Directory.CreateDirectory(userData);
 
-            var env = await CoreWebView2Environment.CreateAsync(userDataFolder: userData);
+            // A retry after a good start passes the environment the browser already has, since
+            // another one would throw ArgumentException; the first run and a retry after a failed
+            // one create it.
+            CoreWebView2? existing = SiteBrowser.CoreWebView2;
+            var env = existing?.Environment ?? await CoreWebView2Environment.CreateAsync(userDataFolder: userData);
             await SiteBrowser.EnsureCoreWebView2Async(env);
 
             // Each handler is removed before it is added because a retry reruns this method on the
@@ -120,8 +124,9 @@ public partial class MainWindow : Window
             _browserReady = true;
 
             // A callback from launch takes priority over one queued during startup, and only one
-            // is used; the queue is cleared so a later retry does not replay it.
+            // is used; both are cleared so a later retry does not replay either.
             string? queued = App.OAuthCallback ?? _queuedOAuthCallback;
+            App.OAuthCallback    = null;
             _queuedOAuthCallback = null;
             if (!string.IsNullOrWhiteSpace(queued))
                 await HandleOAuthCallbackAsync(queued);
