@@ -35,8 +35,12 @@ public sealed class GalleryPhoto
             _thumbnail.DecodePixelWidth = 500;
             _thumbnail.EndInit();
             // Freezing the cached decode, 500 pixels wide, makes it read-only so one instance can
-            // be reused across threads.
-            _thumbnail.Freeze();
+            // be reused across threads; a remote image cannot be frozen while it downloads, so it
+            // is frozen once the download completes.
+            if (_thumbnail.IsDownloading)
+                _thumbnail.DownloadCompleted += (_, _) => _thumbnail.Freeze();
+            else
+                _thumbnail.Freeze();
             return _thumbnail;
         }
     }
