@@ -387,7 +387,8 @@ public partial class MainWindow : Window
             // A JSON body with a string "error" field wins, so {"error":"expired"} gives
             // "expired".
             using var doc = JsonDocument.Parse(body);
-            if (doc.RootElement.TryGetProperty("error", out var error) && error.ValueKind == JsonValueKind.String)
+            if (doc.RootElement.ValueKind == JsonValueKind.Object &&
+                doc.RootElement.TryGetProperty("error", out var error) && error.ValueKind == JsonValueKind.String)
                 return error.GetString() ?? "Le serveur a refusé la connexion.";
         }
         catch (JsonException)
