@@ -1,11 +1,6 @@
 /*
  * Describes one category option whose text form indents the name three spaces per depth level.
  */
-using System.Net.Http;
-using System.Security;
-using System.Security.Cryptography;
-using System.Text.Json;
-using Microsoft.Win32;
 
 namespace WelroTor;
 

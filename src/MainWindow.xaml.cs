@@ -20,7 +20,6 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Windows;
 using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.Wpf;
 
 namespace WelroTor;
 
