@@ -26,8 +26,8 @@ namespace WelroTor;
 public partial class MainWindow : Window
 {
     private const string SiteOrigin = "https://www.site-galerie.example";
-    private const string ShellUrl   = "https://www.site-galerie.example/shell.php";
-    private static readonly Uri SiteBaseUri = new("https://www.site-galerie.example");
+    private const string ShellUrl   = SiteOrigin + "/shell.php";
+    private static readonly Uri SiteBaseUri = new(SiteOrigin);
 
     private readonly ApiClient _api = new();
     /// <summary>
